@@ -35,7 +35,7 @@ namespace Clients.Notify.Authentication
 
             var restClientOptions = new RestClientOptions
             {
-                BaseUrl = new Uri(BaseUrl),
+                BaseUrl = new Uri(Environment.GetEnvironmentVariable("NOTIFY_AUTH_URL") ?? BaseUrl),
                 MaxTimeout = (int) TimeSpan.FromSeconds(3).TotalMilliseconds,
                 ThrowOnDeserializationError = false
             };

@@ -34,7 +34,7 @@ namespace Clients.Notify.Clients
 
             var restClientOptions = new RestClientOptions
             {
-                BaseUrl = new Uri(BaseUrl),
+                BaseUrl = new Uri(Environment.GetEnvironmentVariable("NOTIFY_API_URL") ?? BaseUrl),
                 MaxTimeout = (int) TimeSpan.FromSeconds(3).TotalMilliseconds,
                 ThrowOnDeserializationError = false
             };
