@@ -80,7 +80,7 @@ namespace Clients.Notify.Clients
             catch (Exception e)
             {
                 _logger.Error(e, "An error occurred sending message to client: {ErrorMessage}", e.Message);
-                return new RestResponse<LoginResponse>
+                return new RestResponse
                 {
                     ErrorException = e,
                     ErrorMessage = e.Message
